@@ -327,13 +327,11 @@ namespace MyHidUsb
 		}
 		public UInt16 getUSBVid()
 		{
-			// Returns the core's getUSbPid although this method is named getUSBVid; the two
-			// getters are crossed with each other.
-			return usb.getUSbPid();
+			return usb.getUSbVid();
 		}
 		public UInt16 getUSBPid()
 		{
-			return usb.getUSbVid();
+			return usb.getUSbPid();
 		}
 		//判断硬件是不是存在
 		public bool isExist()
@@ -514,7 +512,7 @@ namespace MyHidUsb
 							{
 								if (pac.pac.command == command)
 								{
-									Mem.memcpy((void*)(pp + hadRead), &pac.pac.buf, (int)readOnce);
+									Mem.memcpy((void*)(pp + hadRead), pac.pac.buf, (int)readOnce);
 								}
 								else
 								{
@@ -535,7 +533,7 @@ namespace MyHidUsb
 							if (ReadAsyn(&pac, command, timeout, (int)timestart) == sizeof(USBPac))
 							{
 								{
-									Mem.memcpy((void*)(pp + hadRead), &pac.pac.buf, (int)readOnce);
+									Mem.memcpy((void*)(pp + hadRead), pac.pac.buf, (int)readOnce);
 								}
 							}
 							else
@@ -578,7 +576,7 @@ namespace MyHidUsb
 							{
 								//解析包
 								{
-									Mem.memcpy((void*)(prev), &pac.pac.buf, (int)readSize);
+									Mem.memcpy((void*)(prev), pac.pac.buf, (int)readSize);
 									ret = true;
 								}
 
@@ -591,7 +589,7 @@ namespace MyHidUsb
 						{
 							//解包
 							{
-								Mem.memcpy((void*)(prev), &pac.pac.buf, (int)readSize);
+								Mem.memcpy((void*)(prev), pac.pac.buf, (int)readSize);
 								ret = true;
 							}
 						}
@@ -1364,7 +1362,7 @@ namespace MyHidUsb
 						// short answer fails the whole read.
 						if (pac.pac.length == size)
 						{
-							Mem.memcpy(pbuf, &pac.pac.buf, (int)pac.pac.length);
+							Mem.memcpy(pbuf, pac.pac.buf, (int)pac.pac.length);
 							return true;
 						}
 					}
