@@ -14,10 +14,6 @@ using Meter.Properties;
 
 
 using LiveCharts;
-using LiveCharts.Configurations;
-using LiveCharts.Defaults;
-using LiveCharts.Events;
-using LiveCharts.Helpers;
 using LiveCharts.Wpf;
 using LiveCharts.Geared;
 
@@ -29,46 +25,6 @@ namespace MeterUP
     /// </summary>
     public partial class MainWindow : MetroWindow
     {
-        private ThreadStart StateRef = null;
-        private Thread StateThread = null;
-
-        private ThreadStart USBCtrlRef = null;
-        private Thread USBCtrlThread = null;
-
-        private ThreadStart refreshRef = null;
-        private Thread RefreshThread = null;
-
-        private ThreadStart readofflineRef = null;
-        private Thread readofflineThread = null;
-
-        private static EventWaitHandle eventread = null;
-
-        private ThreadStart curveRef = null;
-        private Thread curveThread = null;
-
-        private static EventWaitHandle eventUpgrade = null;
-
-        private SynchronizationContext m_SyncContext = null;
-
-        private FileStream record_fs = null;
-        private StreamWriter record_writer = null;
-        private ThreadStart recordRef = null;
-        private Thread recordThread = null;
-
-        private ThreadStart behavior_ref = null;
-        private Thread behaviorThread = null;
-
-        private ThreadStart load_csv_ref = null;
-        private Thread load_csv_thread = null;
-
-        private ThreadStart webRef = null;
-        private Thread webThread = null;
-
-        private static EventWaitHandle open_csv_event = null;
-
-        private TimerCallback time_cbk;
-
-        private int pause_ck_time;
 
         uint[] u3blacklist = { 999999, 100477 };
         uint[] a2blacklist = { 999999 };
@@ -79,8 +35,6 @@ namespace MeterUP
 
 
         onlineDat online = new onlineDat(0); //online array whith id is 0,so inital it be same on pc.
-
-        UserControl dataTool = null; //auto save chart's DataTooltip to this.
 
         bool first_pause = true;
         bool draw_scroll_mode = true;
@@ -118,7 +72,7 @@ namespace MeterUP
 
         #region actual 
         static long samp_time = 0;
-        static TimeAxis time_axis = null;
+        static TimeAxis time_axis = new TimeAxis();
         static string sup_prd = "Supported model:";
         #endregion
 
@@ -152,8 +106,6 @@ namespace MeterUP
                                                            (int)(((float)x * time_axis.samp_span + time_axis.start_samp) * time_axis.samp_time / 1000f) % 60,
                                                            (int)(((float)x * time_axis.samp_span + time_axis.start_samp) * time_axis.samp_time) % 1000
                                                            );
-
-        public SeriesCollection SeriesCollection { get; set; }
 
         public MainWindow()
         {

@@ -8,7 +8,6 @@ using System.IO;
 using System.Threading;
 using LiveCharts;
 using LiveCharts.Wpf;
-using LiveCharts.Helpers;
 using WPFLocalizeExtension.Engine;
 
 

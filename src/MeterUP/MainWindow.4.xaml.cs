@@ -1,8 +1,6 @@
-using ExtensionMethods;
 
 
 using LiveCharts;
-using LiveCharts.Configurations;
 
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
@@ -949,7 +947,7 @@ namespace MeterUP
                     {
                         this.Dispatcher.Invoke(() =>
                         {
-                            this.ShowModalMessageExternal(_lang("fail"), _lang("_open_create_file_fail"));
+                            this.ShowModalMessageExternal(_lang("_fail"), _lang("_open_create_file_fail"));
                         });
                     }
                 }

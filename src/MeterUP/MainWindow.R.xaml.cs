@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Windows.Navigation;
 using System.IO;
 using System.Runtime.CompilerServices;
-using static AndreiF.WindowsSleepManagement.SleepUtility;
 using System.Linq;
 
 using LiveCharts;
@@ -17,10 +16,7 @@ using MahApps.Metro.Controls.Dialogs;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using System.Timers;
-using MyWindow;
-using MyDialog;
 
-using MySetting;
 using Meter.Properties;
 
 using WPFLocalizeExtension.Engine;

@@ -77,7 +77,7 @@ namespace MeterUP
         /// follows the language the user picked.
         /// </summary>
         public string _lang(string key) {
-            return LangHelper.GetLocalizedString(key, "Langs", forceInvariantCulture: false);
+            return LangHelper.GetLocalizedString(key, "Langs");
         }
 
         public LiveCharts.SeriesCollection SeriesCollection { get; set; }
