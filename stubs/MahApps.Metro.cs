@@ -12,16 +12,11 @@ namespace MahApps.Metro.Controls
     {
     }
 
-    // On/off switch; IsOn binds two-way by default, Toggled is raised on every change.
+    // On/off switch; IsOn binds two-way by default, Toggled is raised when the user switches it.
     public class ToggleSwitch : CheckBox
     {
         public static readonly DependencyProperty IsOnProperty = DependencyProperty.Register("IsOn", typeof(bool), typeof(ToggleSwitch),
-            new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) =>
-            {
-                ToggleSwitch t = (ToggleSwitch)d;
-                t.IsChecked = (bool)e.NewValue;
-                t.Toggled?.Invoke(t, new RoutedEventArgs());
-            }));
+            new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((ToggleSwitch)d).IsChecked = (bool)e.NewValue));
         public bool IsOn
         {
             get { return (bool)GetValue(IsOnProperty); }
@@ -37,10 +32,12 @@ namespace MahApps.Metro.Controls
         {
             base.OnClick();
             IsOn = IsChecked == true;
+            Toggled?.Invoke(this, new RoutedEventArgs());
         }
     }
 
-    // Picks one of the named WPF colours; SelectedColor binds two-way by default.
+    // Picks one of the named WPF colours; SelectedColor binds two-way by default,
+    // SelectedColorChanged is raised when the user picks another colour.
     public class ColorPicker : ComboBox
     {
         public static readonly DependencyProperty SelectedColorProperty = DependencyProperty.Register("SelectedColor", typeof(Color?), typeof(ColorPicker),
@@ -48,7 +45,6 @@ namespace MahApps.Metro.Controls
             {
                 ColorPicker p = (ColorPicker)d;
                 p.SelectedItem = p.Items.Cast<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, e.NewValue)) ?? p.item(e.NewValue?.ToString(), e.NewValue as Color?);
-                p.SelectedColorChanged?.Invoke(p, new RoutedPropertyChangedEventArgs<Color?>((Color?)e.OldValue, (Color?)e.NewValue));
             }));
         public Color? SelectedColor
         {
@@ -73,9 +69,11 @@ namespace MahApps.Metro.Controls
         protected override void OnSelectionChanged(SelectionChangedEventArgs e)
         {
             base.OnSelectionChanged(e);
-            if (SelectedItem is ComboBoxItem i)
+            Color? old = SelectedColor;
+            if (SelectedItem is ComboBoxItem i && !Equals(old, i.Tag))
             {
                 SelectedColor = (Color?)i.Tag;
+                SelectedColorChanged?.Invoke(this, new RoutedPropertyChangedEventArgs<Color?>(old, SelectedColor));
             }
         }
     }

@@ -436,6 +436,7 @@ namespace MeterUP
             pause_ck_time = Environment.TickCount;
 
             auto_set_info_btn();
+            window_ok = true;
         }
 
         private void get_blacklist_from_web(ref string str)

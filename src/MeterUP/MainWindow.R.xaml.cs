@@ -32,7 +32,7 @@ namespace MeterUP
         {
             // Each hidden series also has its Y axis range moved to the 10000 to 10010 region,
             // away from the plotted values, so the hidden axis does not shape the visible scale.
-            // Indexes 0, 2, 3 and 1 pair with V, A, W and temperature.
+            // Indexes 0, 3, 2 and 1 pair with V, A, W and temperature.
             if (Settings.Default.cfg_show_v)
             {
                 vline.Visibility = Visibility.Visible;
@@ -49,27 +49,27 @@ namespace MeterUP
             if (Settings.Default.cfg_show_a)
             {
                 aline.Visibility = Visibility.Visible;
-                m_serials.AxisY.ElementAt(2).Visibility = Visibility.Visible;
+                m_serials.AxisY.ElementAt(3).Visibility = Visibility.Visible;
             }
             else
             {
                 aline.Visibility = Visibility.Hidden;
-                m_serials.AxisY.ElementAt(2).Visibility = Visibility.Hidden;
-                m_serials.AxisY.ElementAt(2).MaxValue = 10000;
-                m_serials.AxisY.ElementAt(2).MinValue = 10010;
+                m_serials.AxisY.ElementAt(3).Visibility = Visibility.Hidden;
+                m_serials.AxisY.ElementAt(3).MaxValue = 10000;
+                m_serials.AxisY.ElementAt(3).MinValue = 10010;
             }
 
             if (Settings.Default.cfg_show_w)
             {
                 wline.Visibility = Visibility.Visible;
-                m_serials.AxisY.ElementAt(3).Visibility = Visibility.Visible;
+                m_serials.AxisY.ElementAt(2).Visibility = Visibility.Visible;
             }
             else
             {
                 wline.Visibility = Visibility.Hidden;
-                m_serials.AxisY.ElementAt(3).Visibility = Visibility.Hidden;
-                m_serials.AxisY.ElementAt(3).MaxValue = 10000;
-                m_serials.AxisY.ElementAt(3).MinValue = 10010;
+                m_serials.AxisY.ElementAt(2).Visibility = Visibility.Hidden;
+                m_serials.AxisY.ElementAt(2).MaxValue = 10000;
+                m_serials.AxisY.ElementAt(2).MinValue = 10010;
             }
             if (Settings.Default.cfg_show_temp)
             {
