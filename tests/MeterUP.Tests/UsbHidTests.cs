@@ -21,9 +21,9 @@ namespace MeterUP.Tests
             Assert.True(cond());
         }
 
-        static void WithMeter(Action<USBHID, StandInMeter> job)
+        static void WithMeter(Action<USBHID, StandInMeter> job, int release = 20)
         {
-            var meter = new StandInMeter(DeviceInfo.USBMeter.U3Info, "123456", 20);
+            var meter = new StandInMeter(DeviceInfo.USBMeter.U3Info, "123456", release);
             list.Plug(meter);
             var hid = new USBHID();
             hid.Init(DeviceInfo.USBMeter.U3Info.usb_vid, DeviceInfo.USBMeter.U3Info.usb_pid);
@@ -127,6 +127,49 @@ namespace MeterUP.Tests
             string copyright = "";
             Assert.True(hid.apGetCoreCopyright(ref copyright));
             Assert.Equal("ACME Meter V1.2", copyright);
+        });
+
+        [Fact]
+        public void Detection_reads_serial_and_firmware_version()
+        {
+            var meter = new StandInMeter(DeviceInfo.USBMeter.A2CInfo, "654321", 17);
+            var dev = new USBHID();
+            dev.Init(DeviceInfo.USBMeter.A2CInfo.usb_vid, DeviceInfo.USBMeter.A2CInfo.usb_pid);
+            Assert.False(dev.isExist());
+            list.Plug(meter);
+            try
+            {
+                Assert.True(dev.isExist());
+                char* sn = stackalloc char[64];
+                Assert.True(dev.GetSerialNumString(sn, 128));
+                Assert.Equal("654321", new string(sn));
+                Assert.Equal(17, dev.getUSBVersion());
+                Assert.Equal((DeviceInfo.USBMeter.A2CInfo.usb_vid, DeviceInfo.USBMeter.A2CInfo.usb_pid), (dev.getUSBVid(), dev.getUSBPid()));
+            }
+            finally { list.Unplug(meter); }
+            Assert.False(dev.isExist());
+        }
+
+        [Fact]
+        public void Old_firmware_is_refused_by_the_core_check_but_opened_by_USBHID() => WithMeter((hid, meter) =>
+        {
+            var core = new USBHidCore();
+            core.Init(DeviceInfo.USBMeter.U3Info.usb_vid, DeviceInfo.USBMeter.U3Info.usb_pid);
+            Assert.False(core.Open());
+            Assert.True(hid.bOpened);
+        }, release: 5);
+
+        [Fact]
+        public void Queue_gives_a_reply_once_and_only_if_it_came_after_timestart() => WithMeter((hid, meter) =>
+        {
+            USBPac pac;
+            int start = Environment.TickCount;
+            Transef.usb_encodeUsbPac(&pac, 22, (void*)null, 0, true);
+            Assert.Equal(sizeof(USBPac), hid.SendPac(&pac, 1000));
+            Assert.Equal(0, hid.ReadYesNoAsyn(&pac, 300, start + 60000));
+            Assert.Equal(sizeof(USBPac), hid.ReadYesNoAsyn(&pac, 1000, start));
+            Assert.Equal(2, pac.pac.command);
+            Assert.Equal(0, hid.ReadYesNoAsyn(&pac, 300, start));
         });
 
         [Fact]
