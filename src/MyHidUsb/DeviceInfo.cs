@@ -57,7 +57,7 @@ public class DeviceInfo
 				appAreaSize = 246 * 1024,
 				appPagesSum = 246,
 				pageSize = Enumerable.Repeat(1024u, 246).ToArray(),
-				offline = new Offline { bDevHas = offline, sumaddr = 0x0000, sumaddrbk = 0x0004, rec_cfg_addr = 0x0008, startaddr = 0x0010, maxsum = 10000 },
+				offline = new Offline { bDevHas = offline, sumaddr = 0x0000, sumaddrbk = 0x0004, rec_cfg_addr = 0x0008, startaddr = 0x0010, maxsum = 352 },
 			};
 		}
 	}
