@@ -71,12 +71,13 @@ namespace MeterUP
             while (!close_flag)
             {
                 Thread.Sleep(100);
-                if ((record_buf.sel_buf1 ? record_buf.buf1_cnt : record_buf.buf2_cnt) > 0)
+                bool write_buf1 = record_buf.sel_buf1;     //写出的是切换前的当前缓冲
+                if ((write_buf1 ? record_buf.buf1_cnt : record_buf.buf2_cnt) > 0)
                 {
-                    record_buf.sel_buf1 = !record_buf.sel_buf1;
-                    VAT* buf = record_buf.sel_buf1 ? record_buf.buf2 : record_buf.buf1;
-                    int n = record_buf.sel_buf1 ? record_buf.buf2_cnt : record_buf.buf1_cnt;
-                    long first = record_buf.all_cnt - (record_buf.sel_buf1 ? record_buf.buf1_cnt : record_buf.buf2_cnt) - n;
+                    record_buf.sel_buf1 = !write_buf1;
+                    VAT* buf = write_buf1 ? record_buf.buf1 : record_buf.buf2;
+                    int n = write_buf1 ? record_buf.buf1_cnt : record_buf.buf2_cnt;
+                    long first = record_buf.all_cnt - (write_buf1 ? record_buf.buf2_cnt : record_buf.buf1_cnt) - n;
                     for (int k = 0; k < n; k++)
                     {
                         long i = first + k;
@@ -87,8 +88,8 @@ namespace MeterUP
                         record_writer.WriteLine(str);
                     }
                     record_writer.Flush();
-                    if (record_buf.sel_buf1) record_buf.buf2_cnt = 0;
-                    else record_buf.buf1_cnt = 0;
+                    if (write_buf1) record_buf.buf1_cnt = 0;
+                    else record_buf.buf2_cnt = 0;
                 }
                 if (record_save_mark)
                 {
