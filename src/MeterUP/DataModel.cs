@@ -92,21 +92,25 @@ namespace MeterUP
         }
         public void push(float V, float A, float T)
         {
-            if (Cnt >= MAX)
+            int i = (head + Cnt) % MAX;
+            bool full = (Cnt >= MAX);
+            if (full)
             {
                 if (!EnableCover)
                 {
                     return;
                 }
+                //覆盖最早的一个，Cnt不变（曲线线程同时在读）
                 head = (head + 1) % MAX;
-                Cnt--;
                 CoverSum++;
             }
-            int i = (head + Cnt) % MAX;
             mv[i] = (int)MathF.Round(V * 1000);
             ma[i] = (int)MathF.Round(A * 1000);
             t[i] = (int)MathF.Round(T * 10);
-            Cnt++;
+            if (!full)
+            {
+                Cnt++;
+            }
         }
         public int mV(int i) { return mv[(head + i) % MAX]; }
         public int mA(int i) { return ma[(head + i) % MAX]; }
