@@ -1,6 +1,8 @@
 // Stand-in for LiveCharts, LiveCharts.Wpf and LiveCharts.Geared (not served by any registry): the
 // chart, axes, series and values that MeterUP calls. The chart draws each visible line series as
-// a polyline over its values, scaled to the MinValue/MaxValue of the Y axis at ScalesYAt.
+// a polyline over its values, scaled to the MinValue/MaxValue of the Y axis at ScalesYAt, and
+// labels each axis through its LabelFormatter: Y axes at their minimum, middle and maximum, the X
+// axis at five slots along the bottom.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -165,7 +167,55 @@ namespace LiveCharts.Wpf
                 geometry.Freeze();
                 dc.DrawGeometry(null, new Pen(s.Stroke, s.StrokeThickness), geometry);
             }
+            draw_labels(dc);
             dc.Pop();
+        }
+
+        private FormattedText label(Axis axis, double value)
+        {
+            string text = axis.LabelFormatter != null ? axis.LabelFormatter(value) : value.ToString();
+            return new FormattedText(text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                new Typeface("Segoe UI"), axis.FontSize > 0 ? axis.FontSize : 12, axis.Foreground ?? Brushes.Gray, VisualTreeHelper.GetDpi(this).PixelsPerDip);
+        }
+
+        private void draw_labels(DrawingContext dc)
+        {
+            // Axes on the same side are set side by side, the first at the edge.
+            double left = 0, right = ActualWidth;
+            foreach (Axis y in AxisY)
+            {
+                if (y.Visibility != Visibility.Visible || !(y.MaxValue > y.MinValue))
+                {
+                    continue;
+                }
+                double width = 0;
+                for (int k = 0; k <= 2; k++)
+                {
+                    FormattedText t = label(y, y.MinValue + k * (y.MaxValue - y.MinValue) / 2);
+                    double top = Math.Max(0, Math.Min(ActualHeight - t.Height, (1 - k / 2.0) * ActualHeight - t.Height / 2));
+                    dc.DrawText(t, new Point(y.Position == AxisPosition.RightTop ? right - t.Width : left, top));
+                    width = Math.Max(width, t.Width + 4);
+                }
+                if (y.Position == AxisPosition.RightTop) right -= width;
+                else left += width;
+            }
+
+            int slots = 0;
+            foreach (Geared.GLineSeries s in Series)
+            {
+                if (s.Values != null) slots = Math.Max(slots, s.Values.Count);
+            }
+            if (AxisX.Count == 0 || slots < 2)
+            {
+                return;
+            }
+            for (int q = 0; q <= 4; q++)
+            {
+                int i = q * (slots - 1) / 4;
+                FormattedText t = label(AxisX[0], i);
+                double x = Math.Max(0, Math.Min(ActualWidth - t.Width, i * ActualWidth / (slots - 1) - t.Width / 2));
+                dc.DrawText(t, new Point(x, ActualHeight - t.Height));
+            }
         }
     }
 }

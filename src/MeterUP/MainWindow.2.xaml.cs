@@ -436,6 +436,7 @@ namespace MeterUP
             pause_ck_time = Environment.TickCount;
 
             auto_set_info_btn();
+            OnShowToggled(null, null);
             window_ok = true;
         }
 

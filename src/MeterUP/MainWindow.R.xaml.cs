@@ -451,6 +451,7 @@ namespace MeterUP
                 if (is_usb_transmitting() && (pause == false))
                 {
                     push_record_buf(ref cur_v, ref cur_a, ref cur_t);
+                    push_chart_buf_from_real(ref cur_v, ref cur_a, ref cur_t);
                     
                     online.samp_ms = samp_time;
                     online.push(cur_v, cur_a, cur_t);
@@ -744,9 +745,9 @@ namespace MeterUP
                         // Order matters: the time axis and selection are set up from the loaded
                         // data before the chart buffer is rebuilt. The range slider is then reset
                         // to the full file before drawing.
-                        time_axis.set_to_off(csv_file_info.start_idx, csv_file_info.samp_span, csv_file_info.samp_time_in_ms);
                         csv_file_info.refresh_all();
                         csv_file_info.refresh_sel();
+                        time_axis.set_to_off(csv_file_info.start_idx, csv_file_info.samp_span, csv_file_info.samp_time_in_ms);
                         Thread.Sleep(100);
                         clear_chart_buf();
                         push_chart_buf_from_csv();
