@@ -501,11 +501,9 @@ namespace MyHidUsb
 							int num = ReadPac(&pac, timeout);
 							if (num != sizeof(USBPac))
 							{
-								// In direct mode a read that fails or is short skips that 40-byte
-								// slice and keeps going; the slice is left unfilled and the method
-								// can still return true.
-								hadRead += readOnce;
-								continue;
+								// A read that fails or is short ends the whole read with false.
+								ret = false;
+								break;
 							}
 							//解析这个包
 							if (Transef.usb_decodeUsbPac(&pac))
@@ -1008,9 +1006,9 @@ namespace MyHidUsb
 			bool ret = false;
 			IntPtr p = Marshal.AllocHGlobal(256);
 			byte* pBuf = (byte*)p;
-			// Reads 256 bytes from a fixed address rather than dfuCoreAddr. The text is taken as
-			// three NUL-terminated strings laid end to end.
-			if (ispReadHuge(0x08001400, pBuf,256))
+			// Reads 256 bytes at dfuCoreAddr. The text is taken as three NUL-terminated strings
+			// laid end to end; with fewer than three NULs there is no copyright and false is returned.
+			if (ispReadHuge(dfuCoreAddr, pBuf,256))
 			{
 				byte[] num = { 0, 0, 0 };
 				UInt32 i;
@@ -1034,16 +1032,17 @@ namespace MyHidUsb
 					}
 				}
 				
-				// Offsets rely on byte counts equal to string lengths, which holds only for
-				// single-byte UTF-8 text. If fewer than three NULs are found, the unset positions
-				// stay 0 and the subtractions go negative.
-				string coporation = Encoding.UTF8.GetString(pBuf, num[0]) + " ";
-				string product = Encoding.UTF8.GetString((pBuf + coporation.Length), num[1] - num[0] - 1) + " ";
-				string version = Encoding.UTF8.GetString((pBuf + coporation.Length + product.Length), num[2] - num[1] - 1);
+				// Each string starts one byte past the NUL before it.
+				if (num[2] != 0)
+				{
+					string coporation = Encoding.UTF8.GetString(pBuf, num[0]) + " ";
+					string product = Encoding.UTF8.GetString((pBuf + num[0] + 1), num[1] - num[0] - 1) + " ";
+					string version = Encoding.UTF8.GetString((pBuf + num[1] + 1), num[2] - num[1] - 1);
 
-				copyright = coporation + product + version;
+					copyright = coporation + product + version;
 
-				ret = true;
+					ret = true;
+				}
 			}
 			Marshal.FreeHGlobal(p);
 			return ret;
@@ -1114,7 +1113,7 @@ namespace MyHidUsb
 					// Pages are erased until the total erased covers useArea, so the last page can
 					// go past it. For example, with 1024-byte pages and useArea 1500, two pages
 					// (2048 bytes) are erased.
-					while (erased < useArea)
+					while (erased < useArea && index < appPagesSum)
 					{
 						if (!ispErasePage(addr))
 						{
@@ -1164,12 +1163,16 @@ namespace MyHidUsb
 				{
 					// Every byte of the file is mapped through the appCode table before use, and
 					// the leading APPVerify header is dropped. A file shorter than the header
-					// makes the unsigned fileSize wrap.
+					// is refused.
 					buf[i] = Transef.appCode[buf[i]];
 				}
 				UInt32 hadWrite = 0;
 				UInt32 oneBatchSize;
 				UInt32 hadFilterVeritySize = (UInt32)sizeof(APPVerify); //删除校验头文件
+				if (fileSize < hadFilterVeritySize)
+				{
+					return false;
+				}
 				fileSize -= hadFilterVeritySize;
 				byte[] buf1 = new byte[1024];
 				if (ispUnLock())
@@ -1276,6 +1279,10 @@ namespace MyHidUsb
 				UInt32 hadCheck = 0;
 				UInt32 oneBatchSize;
 				UInt32 hadFilterVeritySize = (UInt32)sizeof(APPVerify); //删除校验头文件
+				if (fileSize < hadFilterVeritySize)
+				{
+					return false;
+				}
 				fileSize -= hadFilterVeritySize;
 				byte[] buf1 = new byte[1024];
 				while (hadCheck < fileSize)

@@ -122,11 +122,12 @@ namespace MeterUP.Tests
         [Fact]
         public void Core_copyright_joins_three_strings() => WithMeter((hid, meter) =>
         {
-            byte[] text = Encoding.ASCII.GetBytes("ACME\0Meter\0V1.2\0");
-            Array.Copy(text, 0, meter.Flash, 0x1400, text.Length);
             string copyright = "";
+            Assert.False(hid.apGetCoreCopyright(ref copyright));     // erased flash: no strings
+            byte[] text = Encoding.UTF8.GetBytes("ACMÉ\0Meter\0V1.2\0");
+            Array.Copy(text, 0, meter.Flash, 0x1400, text.Length);
             Assert.True(hid.apGetCoreCopyright(ref copyright));
-            Assert.Equal("ACME Meter V1.2", copyright);
+            Assert.Equal("ACMÉ Meter V1.2", copyright);
         });
 
         [Fact]
