@@ -263,11 +263,15 @@ namespace MyControl
                         int t = (int)dp;
                         float per1 = dp - t;
                         float per0 = 1 - per1;
-                        // Stops before t + 1 would pass the last reading. Later slots keep earlier
-                        // contents until the last slot is written below.
+                        // Where t + 1 would pass the last reading, the slot holds the last reading
+                        // (every slot does when there is only one).
                         if (t>=(csv.sum-1))
                         {
-                            break;
+                            vbuf[i] = csv.pVAT[csv.sum - 1].V;
+                            abuf[i] = csv.pVAT[csv.sum - 1].A;
+                            tbuf[i] = csv.pVAT[csv.sum - 1].T;
+                            wbuf[i] = Math.Abs(vbuf[i] * abuf[i]);
+                            continue;
                         }
                         vbuf[i] = (per0 * csv.pVAT[t].V + per1 * csv.pVAT[t + 1].V);
                         abuf[i] = (per0 * csv.pVAT[t].A + per1 * csv.pVAT[t + 1].A);
@@ -280,7 +284,7 @@ namespace MyControl
                 {
                     // More than two readings per slot: each pair of slots holds the min and max of
                     // one bucket, so short spikes survive the reduction.
-                    MeterUP.ValueIdx minV, maxV, minA, maxA, minT, maxT;
+                    MeterUP.ValueIdx minV, maxV, minA, maxA, minT, maxT, minW, maxW;
                     int last_end = 0;
                     for (int i=0;i<(int)CONST.BUF_SIZE;i+=2)
                     {
@@ -301,6 +305,8 @@ namespace MyControl
                         maxA.idx = last_end; maxA.value = csv.pVAT[last_end].A;
                         minT.idx = last_end; minT.value = csv.pVAT[last_end].T;
                         maxT.idx = last_end; maxT.value = csv.pVAT[last_end].T;
+                        minW.idx = last_end; minW.value = Math.Abs(csv.pVAT[last_end].V * csv.pVAT[last_end].A);
+                        maxW = minW;
                         // Min and max use else-if: a reading that sets a new minimum cannot also
                         // be a new maximum, because it started equal to both.
                         for (int j=last_end+1;j<end; j++)
@@ -337,6 +343,10 @@ namespace MyControl
                                 maxT.value = csv.pVAT[j].T;
                                 maxT.idx = j;
                             }
+                            //W, from V and A of the same reading
+                            float w = Math.Abs(csv.pVAT[j].V * csv.pVAT[j].A);
+                            if (w < minW.value) { minW.value = w; minW.idx = j; }
+                            else if (w > maxW.value) { maxW.value = w; maxW.idx = j; }
 
                         }
                         // Writes the pair in the order the extremes occurred, so a rise stays a
@@ -372,11 +382,11 @@ namespace MyControl
                             tbuf[i] = maxT.value;
                         }
                         //power
-                        wbuf[i] = Math.Abs(vbuf[i] * abuf[i]);
-                        wbuf[i + 1] = Math.Abs(vbuf[i+1] * abuf[i+1]);
+                        wbuf[i] = (minW.idx <= maxW.idx) ? minW.value : maxW.value;
+                        wbuf[i + 1] = (minW.idx <= maxW.idx) ? maxW.value : minW.value;
 
-                        // The next bucket starts after end, so buckets do not overlap.
-                        last_end = end + 1;
+                        // The next bucket starts at end, the first reading this one did not scan.
+                        last_end = end;
                     }
                 }
                 //最后一段
@@ -433,7 +443,7 @@ namespace MyControl
                 }
                 else
                 {
-                    MeterUP.ValueIdx minV, maxV, minA, maxA, minT, maxT;
+                    MeterUP.ValueIdx minV, maxV, minA, maxA, minT, maxT, minW, maxW;
                     int last_end = 0;
                     for (int i = 0; i < (int)CONST.BUF_SIZE; i += 2)
                     {
@@ -452,6 +462,8 @@ namespace MyControl
                         maxA.idx = last_end; maxA.value = mem.mA(last_end);
                         minT.idx = last_end; minT.value = mem.T(last_end);
                         maxT.idx = last_end; maxT.value = mem.T(last_end);
+                        minW.idx = last_end; minW.value = Math.Abs((float)mem.mV(last_end) * mem.mA(last_end));
+                        maxW = minW;
                         for (int j = last_end + 1; j < end; j++)
                         {
                             //V
@@ -486,6 +498,10 @@ namespace MyControl
                                 maxT.value = mem.T(j);
                                 maxT.idx = j;
                             }
+                            //W, from V and A of the same reading
+                            float w = Math.Abs((float)mem.mV(j) * mem.mA(j));
+                            if (w < minW.value) { minW.value = w; minW.idx = j; }
+                            else if (w > maxW.value) { maxW.value = w; maxW.idx = j; }
 
                         }
                         // Extremes are compared raw and scaled only when written, so ordering and
@@ -521,10 +537,10 @@ namespace MyControl
                             tbuf[i] = maxT.value/10.0f;
                         }
                         //power
-                        wbuf[i] = Math.Abs(vbuf[i] * abuf[i]);
-                        wbuf[i + 1] = Math.Abs(vbuf[i + 1] * abuf[i + 1]);
+                        wbuf[i] = ((minW.idx <= maxW.idx) ? minW.value : maxW.value) / 1000000.0f;
+                        wbuf[i + 1] = ((minW.idx <= maxW.idx) ? maxW.value : minW.value) / 1000000.0f;
 
-                        last_end = end + 1;
+                        last_end = end;
                     }
                 }
                 //最后一段
@@ -583,10 +599,10 @@ namespace MyControl
             //1.只有中间才生效
             if (p.X >(start_x+stretch_half_line_width) && p.X<(end_x-stretch_half_line_width))
             {
-                // Toggle: at exactly 0..100 the saved window comes back, otherwise the current one
-                // is saved and the view jumps to 0..100. Before any save the saved window is
-                // itself 0..100, so nothing moves.
-                if (startPer==0 && endPer==100)
+                // Toggle: at exactly 0..range the saved window comes back, otherwise the current
+                // one is saved and the view jumps to 0..range. Before any save the saved window is
+                // 0..100.
+                if (startPer==0 && endPer==range)
                 {
                     startPer = last_start_per;
                     endPer = last_end_per;
@@ -598,7 +614,7 @@ namespace MyControl
                     last_start_per = startPer;
                     last_end_per = endPer;
                     startPer = 0;
-                    endPer = 100;
+                    endPer = range;
                     send_changed_msg();
                     InvalidateVisual();
                 }
@@ -675,8 +691,9 @@ namespace MyControl
                 if (press_type==PRESS_TYPE.BLOCK)
                 {
                     double offset = p.X - down_point.X;
-                    // Pixels to percent. With a width of 400, a 40 px drag moves the window by 10.
-                    offset = offset / ActualWidth * 100;
+                    // Pixels to range units. With a width of 400 and range 100, a 40 px drag moves
+                    // the window by 10.
+                    offset = offset / ActualWidth * range;
                     // Both clamps together keep the whole window inside 0..range while its width
                     // stays the same.
                     if (start_when_down+offset<0)
@@ -687,7 +704,7 @@ namespace MyControl
                     {
                         offset = range - end_when_down;
                     }
-                    if (offset!=0)
+                    if (start_when_down + offset != startPer)
                     {
                         startPer = start_when_down + offset;
                         endPer = end_when_down + offset;
@@ -698,7 +715,7 @@ namespace MyControl
                 else if(press_type==PRESS_TYPE.LEFT_BOADER)
                 {
                     double offset = p.X - down_point.X;
-                    offset = offset / ActualWidth * 100;
+                    offset = offset / ActualWidth * range;
                     if (start_when_down + offset < 0)
                     {
                         offset = 0 - start_when_down;
@@ -709,7 +726,7 @@ namespace MyControl
                     {
                         offset = (endPer-min_interval) - start_when_down;
                     }
-                    if (offset!=0)
+                    if (start_when_down + offset != startPer)
                     {
                         startPer = start_when_down + offset;
                         send_changed_msg();
@@ -719,7 +736,7 @@ namespace MyControl
                 else if(press_type==PRESS_TYPE.RIGHT_BOADER)
                 {
                     double offset = p.X - down_point.X;
-                    offset = offset / ActualWidth * 100;
+                    offset = offset / ActualWidth * range;
                     if (end_when_down + offset > range)
                     {
                         offset = range - end_when_down;
@@ -730,7 +747,7 @@ namespace MyControl
                     {                      
                         offset = (min_interval+startPer) - end_when_down;                      
                     }
-                    if (offset!=0)
+                    if (end_when_down + offset != endPer)
                     {
                         endPer = end_when_down + offset;
                         send_changed_msg();
