@@ -121,6 +121,8 @@ namespace MeterUP
                             ValueIdx min_a;
                             ValueIdx max_t;
                             ValueIdx min_t;
+                            ValueIdx max_w;
+                            ValueIdx min_w;
                             // Each loop pass fills two slots (i and i+1) from one bucket of
                             // samples, so slot pairs cover buckets ending at (i+1)*dstep past
                             // min_idx. Example: dstep 10, min_idx 0 gives buckets ending at 20,
@@ -151,6 +153,10 @@ namespace MeterUP
 
                                 min_t.idx = buf_start;
                                 min_t.value = online.T(buf_start);
+
+                                min_w.idx = buf_start;
+                                min_w.value = Math.Abs((float)online.mV(buf_start) * online.mA(buf_start));
+                                max_w = min_w;
 
                                 for (int j = buf_start + 1; j < vl; j++)
                                 {
@@ -188,6 +194,10 @@ namespace MeterUP
                                         max_t.value = online.T(j);
                                         max_t.idx = j;
                                     }
+                                    // W from V and A of the same sample
+                                    float w = Math.Abs((float)online.mV(j) * online.mA(j));
+                                    if (w < min_w.value) { min_w.value = w; min_w.idx = j; }
+                                    else if (w > max_w.value) { max_w.value = w; max_w.idx = j; }
                                 }
 
 
@@ -229,12 +239,12 @@ namespace MeterUP
                                     chartt_buf[i] = max_t.value / 10.0f;
                                 }
 
-                                chartw_buf[i] = Math.Abs(chartv_buf[i] * charta_buf[i]);
-                                chartw_buf[i + 1] = Math.Abs(chartv_buf[i + 1] * charta_buf[i + 1]);
+                                chartw_buf[i] = ((min_w.idx <= max_w.idx) ? min_w.value : max_w.value) / 1000000.0f;
+                                chartw_buf[i + 1] = ((min_w.idx <= max_w.idx) ? max_w.value : min_w.value) / 1000000.0f;
 
-                                // The next bucket starts one past vl, so the sample at index vl
-                                // itself is never scanned for min or max.
-                                buf_start = vl + 1;
+                                // The next bucket starts at vl, the first sample this one did
+                                // not scan.
+                                buf_start = vl;
 
                             }
 
@@ -403,6 +413,8 @@ namespace MeterUP
                     ValueIdx min_a;
                     ValueIdx max_t;
                     ValueIdx min_t;
+                    ValueIdx max_w;
+                    ValueIdx min_w;
                     for (i = 1; i < CONST.dCHART_BUF; i += 2)
                     {
                         int vl;
@@ -427,6 +439,10 @@ namespace MeterUP
 
                         min_t.idx = buf_start;
                         min_t.value = online.T(buf_start);
+
+                        min_w.idx = buf_start;
+                        min_w.value = Math.Abs((float)online.mV(buf_start) * online.mA(buf_start));
+                        max_w = min_w;
 
                         for (int j = buf_start + 1; j < vl; j++)
                         {
@@ -464,6 +480,10 @@ namespace MeterUP
                                 max_t.value = online.T(j);
                                 max_t.idx = j;
                             }
+                            // W from V and A of the same sample
+                            float w = Math.Abs((float)online.mV(j) * online.mA(j));
+                            if (w < min_w.value) { min_w.value = w; min_w.idx = j; }
+                            else if (w > max_w.value) { max_w.value = w; max_w.idx = j; }
                         }
 
 
@@ -502,10 +522,10 @@ namespace MeterUP
                             chartt_buf[i] = max_t.value / 10.0f;
                         }
 
-                        chartw_buf[i] = Math.Abs(chartv_buf[i] * charta_buf[i]);
-                        chartw_buf[i + 1] = Math.Abs(chartv_buf[i + 1] * charta_buf[i + 1]);
+                        chartw_buf[i] = ((min_w.idx <= max_w.idx) ? min_w.value : max_w.value) / 1000000.0f;
+                        chartw_buf[i + 1] = ((min_w.idx <= max_w.idx) ? max_w.value : min_w.value) / 1000000.0f;
 
-                        buf_start = vl + 1;
+                        buf_start = vl;
 
                     }
                 }
@@ -832,16 +852,16 @@ namespace MeterUP
                 {
                     // Both streams were set to null after a successful write, so this cleanup only
                     // acts after an exception.
-                    if (fs != null)
-                    {
-                        fs.Close();
-                    }
-
                     if (sw != null)
                     {
                         sw.Flush();
                         sw.Close();
 
+                    }
+
+                    if (fs != null)
+                    {
+                        fs.Close();
                     }
 
                 }
@@ -961,16 +981,16 @@ namespace MeterUP
                 }
                 finally
                 {
-                    if (fs != null)
-                    {
-                        fs.Close();
-                    }
-
                     if (sw != null)
                     {
                         sw.Flush();
                         sw.Close();
 
+                    }
+
+                    if (fs != null)
+                    {
+                        fs.Close();
                     }
 
                 }

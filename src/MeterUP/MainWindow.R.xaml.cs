@@ -263,7 +263,7 @@ namespace MeterUP
                     // from j up to kk, and keeps that block's lowest and highest value. Short
                     // spikes then stay visible after decimation.
                     int j = csv_file_info.start_idx + 1, kk;                    
-                    ValueIdx t_v_top, t_v_btm,t_a_top,t_a_btm,t_t_top,t_t_btm;
+                    ValueIdx t_v_top, t_v_btm,t_a_top,t_a_btm,t_t_top,t_t_btm,t_w_top,t_w_btm;
                     for (i = 1; i < CONST.dCHART_BUF; i += 2)
                     {
                         // The block end is clamped to end_idx so the last block never reads past
@@ -281,6 +281,9 @@ namespace MeterUP
                         
                         t_t_top.idx = j; t_t_top.value = csv_file_info.pVAT[j].T;
                         t_t_btm.idx = j; t_t_btm.value = csv_file_info.pVAT[j].T;
+
+                        t_w_top.idx = j; t_w_top.value = Math.Abs(csv_file_info.pVAT[j].V * csv_file_info.pVAT[j].A);
+                        t_w_btm = t_w_top;
                         
                         // Despite the names, "top" tracks the minimum and "btm" the maximum.
                         // Because of the else-if, a sample that sets a new minimum is not also
@@ -318,6 +321,10 @@ namespace MeterUP
                                 t_t_btm.value = csv_file_info.pVAT[m].T ;
                                 t_t_btm.idx = m;
                             }                        
+                            // W from V and A of the same sample
+                            float w = Math.Abs(csv_file_info.pVAT[m].V * csv_file_info.pVAT[m].A);
+                            if (w < t_w_top.value) { t_w_top.value = w; t_w_top.idx = m; }
+                            else if (w > t_w_btm.value) { t_w_btm.value = w; t_w_btm.idx = m; }
                         }
                         // The two extremes are written in the order they occur in the file, so the
                         // drawn line rises or falls the same way the data did.
@@ -354,13 +361,11 @@ namespace MeterUP
                             chartt_buf[i] = t_t_btm.value;
                         }
 
-                        // Power is always recomputed as |V*A| from the chosen points rather than
-                        // picked as its own extreme.
-                        chartw_buf[i] = Math.Abs(chartv_buf[i] * charta_buf[i]);
-                        chartw_buf[i + 1] = Math.Abs(chartv_buf[i+1] * charta_buf[i + 1]);
-                        // The next block starts after kk, so sample kk itself is skipped, as is
-                        // the last sample of each block, since the inner loop stops before kk.
-                        j = kk + 1;
+                        // Power keeps its own extremes, each |V*A| of one sample.
+                        chartw_buf[i] = (t_w_top.idx <= t_w_btm.idx) ? t_w_top.value : t_w_btm.value;
+                        chartw_buf[i + 1] = (t_w_top.idx <= t_w_btm.idx) ? t_w_btm.value : t_w_top.value;
+                        // The next block starts at kk, the first sample this one did not scan.
+                        j = kk;
                     }
                 }
                 // The final slot is overwritten with the selection's end sample whichever branch
