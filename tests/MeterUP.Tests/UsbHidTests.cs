@@ -78,6 +78,29 @@ namespace MeterUP.Tests
         });
 
         [Fact]
+        public void Direct_read_fails_when_a_reply_is_missing()
+        {
+            var meter = new StandInMeter(DeviceInfo.USBMeter.U3Info, "123456", 20);
+            list.Plug(meter);
+            var hid = new USBHID();
+            hid.Init(DeviceInfo.USBMeter.U3Info.usb_vid, DeviceInfo.USBMeter.U3Info.usb_pid);
+            try
+            {
+                Assert.True(hid.Open());                // no state thread: replies are read directly
+                byte* para = stackalloc byte[6];
+                *(uint*)para = 0x08000000;
+                *(ushort*)(para + 4) = 40;              // the meter answers one packet of the three asked for
+                byte[] buf = new byte[120];
+                fixed (byte* p = buf) Assert.False(hid.runRM(11, p, 120, para, 6, 1));
+            }
+            finally
+            {
+                hid.Close();
+                list.Unplug(meter);
+            }
+        }
+
+        [Fact]
         public void Mark_disable_writes_the_mark() => WithMeter((hid, meter) =>
         {
             Assert.True(hid.apMarkDisable());
