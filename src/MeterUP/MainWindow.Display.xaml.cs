@@ -263,7 +263,7 @@ namespace MeterUP
                     // from j up to kk, and keeps that block's lowest and highest value. Short
                     // spikes then stay visible after decimation.
                     int j = csv_file_info.start_idx + 1, kk;                    
-                    ValueIdx t_v_top, t_v_btm,t_a_top,t_a_btm,t_t_top,t_t_btm,t_w_top,t_w_btm;
+                    ValueIdx t_v_min, t_v_max,t_a_min,t_a_max,t_t_min,t_t_max,t_w_min,t_w_max;
                     for (i = 1; i < CONST.dCHART_BUF; i += 2)
                     {
                         // The block end is clamped to end_idx so the last block never reads past
@@ -273,97 +273,96 @@ namespace MeterUP
                         {
                             kk = csv_file_info.end_idx;
                         }
-                        t_v_top.idx = j; t_v_top.value = csv_file_info.pVAT[j].V;
-                        t_v_btm.idx = j; t_v_btm.value = csv_file_info.pVAT[j].V;
+                        t_v_min.idx = j; t_v_min.value = csv_file_info.pVAT[j].V;
+                        t_v_max.idx = j; t_v_max.value = csv_file_info.pVAT[j].V;
 
-                        t_a_top.idx = j; t_a_top.value = csv_file_info.pVAT[j].A;
-                        t_a_btm.idx = j; t_a_btm.value = csv_file_info.pVAT[j].A;
+                        t_a_min.idx = j; t_a_min.value = csv_file_info.pVAT[j].A;
+                        t_a_max.idx = j; t_a_max.value = csv_file_info.pVAT[j].A;
                         
-                        t_t_top.idx = j; t_t_top.value = csv_file_info.pVAT[j].T;
-                        t_t_btm.idx = j; t_t_btm.value = csv_file_info.pVAT[j].T;
+                        t_t_min.idx = j; t_t_min.value = csv_file_info.pVAT[j].T;
+                        t_t_max.idx = j; t_t_max.value = csv_file_info.pVAT[j].T;
 
-                        t_w_top.idx = j; t_w_top.value = Math.Abs(csv_file_info.pVAT[j].V * csv_file_info.pVAT[j].A);
-                        t_w_btm = t_w_top;
+                        t_w_min.idx = j; t_w_min.value = Math.Abs(csv_file_info.pVAT[j].V * csv_file_info.pVAT[j].A);
+                        t_w_max = t_w_min;
                         
-                        // Despite the names, "top" tracks the minimum and "btm" the maximum.
                         // Because of the else-if, a sample that sets a new minimum is not also
                         // tested as a maximum.
                         for (int m = j + 1; m < kk; m++)
                         {
-                            if (csv_file_info.pVAT[m].V < t_v_top.value)
+                            if (csv_file_info.pVAT[m].V < t_v_min.value)
                             {
-                                t_v_top.value = csv_file_info.pVAT[m].V ;
-                                t_v_top.idx = m;
+                                t_v_min.value = csv_file_info.pVAT[m].V ;
+                                t_v_min.idx = m;
                             }
-                            else if (csv_file_info.pVAT[m].V > t_v_btm.value)
+                            else if (csv_file_info.pVAT[m].V > t_v_max.value)
                             {
-                                t_v_btm.value = csv_file_info.pVAT[m].V ;
-                                t_v_btm.idx = m;
+                                t_v_max.value = csv_file_info.pVAT[m].V ;
+                                t_v_max.idx = m;
                             }
-                            if (csv_file_info.pVAT[m].A < t_a_top.value)
+                            if (csv_file_info.pVAT[m].A < t_a_min.value)
                             {
-                                t_a_top.value = csv_file_info.pVAT[m].A ;
-                                t_a_top.idx = m;
+                                t_a_min.value = csv_file_info.pVAT[m].A ;
+                                t_a_min.idx = m;
                             }
-                            else if (csv_file_info.pVAT[m].A > t_a_btm.value)
+                            else if (csv_file_info.pVAT[m].A > t_a_max.value)
                             {
-                                t_a_btm.value = csv_file_info.pVAT[m].A ;
-                                t_a_btm.idx = m;
+                                t_a_max.value = csv_file_info.pVAT[m].A ;
+                                t_a_max.idx = m;
                             }
 
-                            if(csv_file_info.pVAT[m].T < t_t_top.value)
+                            if(csv_file_info.pVAT[m].T < t_t_min.value)
                             {
-                                t_t_top.value = csv_file_info.pVAT[m].T ;
-                                t_t_top.idx = m;
+                                t_t_min.value = csv_file_info.pVAT[m].T ;
+                                t_t_min.idx = m;
                             }
-                            else if (csv_file_info.pVAT[m].T > t_t_btm.value)
+                            else if (csv_file_info.pVAT[m].T > t_t_max.value)
                             {
-                                t_t_btm.value = csv_file_info.pVAT[m].T ;
-                                t_t_btm.idx = m;
+                                t_t_max.value = csv_file_info.pVAT[m].T ;
+                                t_t_max.idx = m;
                             }                        
                             // W from V and A of the same sample
                             float w = Math.Abs(csv_file_info.pVAT[m].V * csv_file_info.pVAT[m].A);
-                            if (w < t_w_top.value) { t_w_top.value = w; t_w_top.idx = m; }
-                            else if (w > t_w_btm.value) { t_w_btm.value = w; t_w_btm.idx = m; }
+                            if (w < t_w_min.value) { t_w_min.value = w; t_w_min.idx = m; }
+                            else if (w > t_w_max.value) { t_w_max.value = w; t_w_max.idx = m; }
                         }
                         // The two extremes are written in the order they occur in the file, so the
                         // drawn line rises or falls the same way the data did.
-                        if (t_v_top.idx <= t_v_btm.idx)
+                        if (t_v_min.idx <= t_v_max.idx)
                         {
-                            chartv_buf[i] = t_v_top.value;
-                            chartv_buf[i + 1] = t_v_btm.value;
+                            chartv_buf[i] = t_v_min.value;
+                            chartv_buf[i + 1] = t_v_max.value;
                         }
                         else
                         {
-                            chartv_buf[i + 1] = t_v_top.value;
-                            chartv_buf[i] = t_v_btm.value;
+                            chartv_buf[i + 1] = t_v_min.value;
+                            chartv_buf[i] = t_v_max.value;
                         }
 
-                        if (t_a_top.idx <= t_a_btm.idx)
+                        if (t_a_min.idx <= t_a_max.idx)
                         {
-                            charta_buf[i] = t_a_top.value;
-                            charta_buf[i + 1] = t_a_btm.value;
+                            charta_buf[i] = t_a_min.value;
+                            charta_buf[i + 1] = t_a_max.value;
                         }
                         else
                         {
-                            charta_buf[i + 1] = t_a_top.value;
-                            charta_buf[i] = t_a_btm.value;
+                            charta_buf[i + 1] = t_a_min.value;
+                            charta_buf[i] = t_a_max.value;
                         }
 
-                        if (t_t_top.idx <= t_t_btm.idx)
+                        if (t_t_min.idx <= t_t_max.idx)
                         {
-                            chartt_buf[i] = t_t_top.value;
-                            chartt_buf[i + 1] = t_t_btm.value;
+                            chartt_buf[i] = t_t_min.value;
+                            chartt_buf[i + 1] = t_t_max.value;
                         }
                         else
                         {
-                            chartt_buf[i + 1] = t_t_top.value;
-                            chartt_buf[i] = t_t_btm.value;
+                            chartt_buf[i + 1] = t_t_min.value;
+                            chartt_buf[i] = t_t_max.value;
                         }
 
                         // Power keeps its own extremes, each |V*A| of one sample.
-                        chartw_buf[i] = (t_w_top.idx <= t_w_btm.idx) ? t_w_top.value : t_w_btm.value;
-                        chartw_buf[i + 1] = (t_w_top.idx <= t_w_btm.idx) ? t_w_btm.value : t_w_top.value;
+                        chartw_buf[i] = (t_w_min.idx <= t_w_max.idx) ? t_w_min.value : t_w_max.value;
+                        chartw_buf[i + 1] = (t_w_min.idx <= t_w_max.idx) ? t_w_max.value : t_w_min.value;
                         // The next block starts at kk, the first sample this one did not scan.
                         j = kk;
                     }
