@@ -595,17 +595,16 @@ namespace MeterUP
 
         public unsafe void OnUsbRecive(USBPac read)
         {
-            USBPac a = read;
-            if (a.pac.command == (byte)CMD.CMD_TMEM_REQ_RD)
+            if (read.pac.command == (byte)CMD.CMD_TMEM_REQ_RD)
             {
                 MeterData adc;
                 // The packet payload is copied raw into the MeterData struct, so the struct layout
                 // must match the device payload byte for byte.
-                Mem.memcpy(&adc, a.pac.buf, sizeof(MeterData));
+                Mem.memcpy(&adc, read.pac.buf, sizeof(MeterData));
 
                 pushUSBDat(ref adc);
                 // The packet is deleted only after its data has been copied out and pushed.
-                hid.delete_usb_pact(ref a);
+                hid.delete_usb_pact(ref read);
 
             }
         }
@@ -614,9 +613,7 @@ namespace MeterUP
 
         void on_usb_rev(ref USBPac value)
         {
-            USBPac read = value;
-
-            OnUsbRecive(read);
+            OnUsbRecive(value);
 
 
             // The receive time is stamped after each packet is handled, including packets with
@@ -733,9 +730,8 @@ namespace MeterUP
             bool res = false;
             var dlg = new SaveFileDialog { Filter = "csv|*.csv" };
             bool? dialogResult = dlg.ShowDialog();
-            bool onetime = true;
 
-            if (dialogResult == onetime)
+            if (dialogResult == true)
             {
 
                 string path = dlg.FileName;
@@ -769,13 +765,13 @@ namespace MeterUP
 
                         // Sample interval in ms is the recording length divided by its capacity.
                         // Example: rec_hour 24 and rec_max 86400 gives 1000 ms.
-                        samp = (int)((offline.rec_hour * 3600 * 1000) / (uint)offline.rec_max);
+                        samp = (int)((offline.rec_hour * 3600 * 1000) / offline.rec_max);
 
                         str = "SUM," + offline.rec_sum.ToString();
                         sw.WriteLine(str);
                         // Only the whole hours are written as the total time; minutes and seconds
                         // are always 00.
-                        str = "TotalTime," + String.Format("{0:D4}:{1:D2}:{2:D2}", (int)offline.rec_hour, 0, 0);
+                        str = "TotalTime," + String.Format("{0:D4}:{1:D2}:{2:D2}", offline.rec_hour, 0, 0);
                         sw.WriteLine(str);
                         str = "SampTime(ms)," + samp.ToString();
                         sw.WriteLine(str);
@@ -783,7 +779,7 @@ namespace MeterUP
                         sw.WriteLine(str);
                         sw.WriteLine("Time(hh:mm:ss:ms),Voltage(V),Current(A),Power(W),Temperature");
 
-                        for (i = 0; i < (uint)offline.rec_sum; i++)
+                        for (i = 0; i < offline.rec_sum; i++)
                         {
                             vol = offline.vat[i].mV / 1000.0f;
                             cur = offline.vat[i].mA / 1000.0f;
@@ -875,12 +871,11 @@ namespace MeterUP
 
             var dlg = new SaveFileDialog { Filter = "csv|*.csv" };
             bool? dialogResult = dlg.ShowDialog();
-            bool resOK = true;
 
 
 
 
-            if (dialogResult == resOK)
+            if (dialogResult == true)
             {
                 string path = dlg.FileName;
 

@@ -564,8 +564,7 @@ namespace MeterUP
                         float tmp;
                         //"SUM,"
                         string? str_line = reader.ReadLine();
-                        string? pSplit = str_line;
-                        string[] strs = pSplit.Split(new string[] { "," }, StringSplitOptions.None);
+                        string[] strs = str_line.Split(new string[] { "," }, StringSplitOptions.None);
                         // Checking the digits first keeps int.Parse from meeting signs or other
                         // characters. A count of 0 or less ends the load with no message.
                         if ((strs.Length >= 2) && (strs[0] == "SUM") && (strs[1].All(Char.IsDigit) == true))
@@ -576,8 +575,7 @@ namespace MeterUP
                                 //SAMPLE,TIME(ms)
                                 str_line = reader.ReadLine();//表头
                                 str_line = reader.ReadLine();
-                                pSplit = str_line;
-                                strs = pSplit.Split(new string[] { "," }, StringSplitOptions.None);
+                                strs = str_line.Split(new string[] { "," }, StringSplitOptions.None);
                                 if ((strs.Length >= 2) && (strs[0] == "SampTime(ms)") && (strs[1].All(Char.IsDigit) == true))
                                 {
                                     samp_time_ms = int.Parse(strs[1]);
@@ -599,8 +597,7 @@ namespace MeterUP
                                                 {
                                                     break;
                                                 }
-                                                pSplit = str_line;
-                                                strs = pSplit.Split(new string[] { "," }, StringSplitOptions.None);
+                                                strs = str_line.Split(new string[] { "," }, StringSplitOptions.None);
                                                 if (strs.Length >= 5)
                                                 {
                                                     if (float.TryParse(strs[1], out tmp) == true)
@@ -668,7 +665,7 @@ namespace MeterUP
                                                     break;
                                                 }
                                             }
-                                            if (!(bError == true))
+                                            if (!bError)
                                             {
                                                 if(real_cnt > 0)
                                                 {
@@ -862,7 +859,7 @@ namespace MeterUP
                     }
                     else
                     {
-                        m_CtrlPlay.Content = _lang("_pause"); ;
+                        m_CtrlPlay.Content = _lang("_pause");
                         m_CtrlPlay.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 191, 11, 68));
                     }
 

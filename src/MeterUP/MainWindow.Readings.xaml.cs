@@ -60,7 +60,7 @@ namespace MeterUP
                             // Spreads the selected sample range over the chart's point slots.
                             // Example: samples 250..749 across 1000 slots give a span of 499/999,
                             // about 0.4995 samples per slot.
-                            time_axis.samp_span = (float)((float)(new_sample_end - new_sample_start) / (float)(CONST.dCHART_BUF - 1));
+                            time_axis.samp_span = (float)(new_sample_end - new_sample_start) / (CONST.dCHART_BUF - 1);
                         }
                     }
                     );
@@ -428,10 +428,10 @@ namespace MeterUP
                         {
                             offline.reset_all_para_to_default();    //避免读数据后，设备还未应答，此时按了保存按键，就将上次读的数据保存了，虽然应该超时回失败
                             uint temp;
-                            if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.sumaddr, 4, (void*)&temp, 1000))
+                            if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.sumaddr, 4, &temp, 1000))
                             {
                                 uint tempbk;
-                                if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.sumaddrbk, 4, (void*)&tempbk, 1000))
+                                if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.sumaddrbk, 4, &tempbk, 1000))
                                 {
                                     // The main count and the backup count must both be within
                                     // maxsum. Only the main count is then used as the record
@@ -468,7 +468,7 @@ namespace MeterUP
                                                 // Each record takes 5 bytes, so 100 records read 500
                                                 // bytes into offline.vat. The timeout for this read
                                                 // is 5 s, against 1 s for the smaller reads.
-                                                if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.startaddr, offline.rec_sum * 5, (void*)offline.vat, 5000))
+                                                if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.startaddr, offline.rec_sum * 5, offline.vat, 5000))
                                                 {
                                                     //存储文件
                                                     if (save_offline_file())

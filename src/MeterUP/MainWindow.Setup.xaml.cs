@@ -414,7 +414,7 @@ namespace MeterUP
             m_transparent.Content = "";
             m_transparent.Visibility = Visibility.Visible;
             m_transparent.Opacity = 0;
-            m_Note.Content = (sup_prd);
+            m_Note.Content = sup_prd;
             m_Note.Visibility = Visibility.Visible;
             m_Note.Opacity = 100;
 
@@ -467,7 +467,7 @@ namespace MeterUP
 
                 int first = res.IndexOf('{');
                 int last = res.IndexOf('}');
-                res = res.Substring(first, (int)(last - first) + 1);
+                res = res.Substring(first, last - first + 1);
                 black_list = res;
             }
             catch (Exception ex)
