@@ -318,7 +318,7 @@ namespace MyHidUsb
 			Random rad = new Random(System.Environment.TickCount);
 			for (i = 0; i < size; i++)
 			{
-				*(p + i) = (byte)(rad.Next(0, (UInt16)0xffff) % 256);
+				*(p + i) = (byte)(rad.Next(0, 0xffff) % 256);
 			}
 		}
 		public void Init(UInt16 vid, UInt16 pid)
@@ -510,7 +510,7 @@ namespace MyHidUsb
 							{
 								if (pac.pac.command == command)
 								{
-									Mem.memcpy((void*)(pp + hadRead), pac.pac.buf, (int)readOnce);
+									Mem.memcpy(pp + hadRead, pac.pac.buf, (int)readOnce);
 								}
 								else
 								{
@@ -528,10 +528,10 @@ namespace MyHidUsb
 						{
 							// In auto-read mode each chunk waits on the queue for a reply with the
 							// same command; a single timeout ends the whole read with false.
-							if (ReadAsyn(&pac, command, timeout, (int)timestart) == sizeof(USBPac))
+							if (ReadAsyn(&pac, command, timeout, timestart) == sizeof(USBPac))
 							{
 								{
-									Mem.memcpy((void*)(pp + hadRead), pac.pac.buf, (int)readOnce);
+									Mem.memcpy(pp + hadRead, pac.pac.buf, (int)readOnce);
 								}
 							}
 							else
@@ -574,7 +574,7 @@ namespace MyHidUsb
 							{
 								//解析包
 								{
-									Mem.memcpy((void*)(prev), pac.pac.buf, (int)readSize);
+									Mem.memcpy(prev, pac.pac.buf, (int)readSize);
 									ret = true;
 								}
 
@@ -583,11 +583,11 @@ namespace MyHidUsb
 					}
 					else
 					{
-						if (ReadAsyn(&pac, command, timeout, (int)timestart) == sizeof(USBPac))//后面已经先验证了
+						if (ReadAsyn(&pac, command, timeout, timestart) == sizeof(USBPac))//后面已经先验证了
 						{
 							//解包
 							{
-								Mem.memcpy((void*)(prev), pac.pac.buf, (int)readSize);
+								Mem.memcpy(prev, pac.pac.buf, (int)readSize);
 								ret = true;
 							}
 						}
@@ -632,7 +632,7 @@ namespace MyHidUsb
 					}
 					else
 					{
-						if (ReadYesNoAsyn(&pac, timeout, (int)timestart) == sizeof(USBPac))
+						if (ReadYesNoAsyn(&pac, timeout, timestart) == sizeof(USBPac))
 						{
 							if (pac.pac.command == 2)
 							{
@@ -659,12 +659,12 @@ namespace MyHidUsb
 		//对芯片进行加锁
 		public bool ispLock()
 		{
-			return run(4, (void*)0, 0, 0, true);
+			return run(4, null, 0, 0, true);
 		}
 		//对芯片进行解锁
 		public bool ispUnLock()
 		{
-			return run(5, (void*)0, 0, 0, true);
+			return run(5, null, 0, 0, true);
 		}
 		//开启ISP读
 		public bool ispReadEnable()
@@ -674,7 +674,7 @@ namespace MyHidUsb
 			bool ret = false;
 			if (ispUnLock())
 			{
-				ret = run(6, (void*)0, 0, 0, true);
+				ret = run(6, null, 0, 0, true);
 			}
 			ispLock();
 			return ret;
@@ -685,7 +685,7 @@ namespace MyHidUsb
 			bool ret = false;
 			if (ispUnLock())
 			{
-				ret = run(7, (void*)0, 0, 0, true);
+				ret = run(7, null, 0, 0, true);
 			}
 			ispLock();
 			return ret;
@@ -696,7 +696,7 @@ namespace MyHidUsb
 			UInt32 tAddr = addr;
 			// Sent without an ACK, so true only means the request went out, not that the page was
 			// erased.
-			return run(8, (void*)&tAddr, 4, 1000, false);
+			return run(8, &tAddr, 4, 1000, false);
 		}
 		//往指定地址写数据
 		public bool ispWrite(UInt32 addr, void* data, byte size)
@@ -973,7 +973,7 @@ namespace MyHidUsb
 			{
 				*(pBuf + (i + 5)) = (byte)(text.ElementAt<char>(i));
 			}
-			bool bOK = run(21, (void*)pBuf, 52, 1000, true);
+			bool bOK = run(21, pBuf, 52, 1000, true);
 			Marshal.FreeHGlobal(p);
 			return bOK;
 		}
@@ -981,7 +981,7 @@ namespace MyHidUsb
 		public bool lcdClear()
 		{
 			line = 0;
-			return run(22, (void*)0, 0, 1000, true);
+			return run(22, null, 0, 1000, true);
 		}
 		public void lcdResetLine()
 		{
@@ -998,7 +998,7 @@ namespace MyHidUsb
 		//MCU软复位
 		public bool mcuRst()
 		{
-			return run(23, (void*)0, 0, 1000, true);
+			return run(23, null, 0, 1000, true);
 		}
 		//获取共享核心中复制类似的信息
 		public bool apGetCoreCopyright(ref string copyright)
