@@ -36,10 +36,10 @@ namespace MyControl
         /// Each curve is resampled to exactly BUF_SIZE points. A slot at or below the matching Min*
         /// value counts as empty and is not drawn.
         /// </summary>
-        private float[] vbuf = new float[4000];
-        private float[] abuf = new float[4000];
-        private float[] wbuf = new float[4000];
-        private float[] tbuf = new float[4000];
+        private float[] vbuf = new float[(int)CONST.BUF_SIZE];
+        private float[] abuf = new float[(int)CONST.BUF_SIZE];
+        private float[] wbuf = new float[(int)CONST.BUF_SIZE];
+        private float[] tbuf = new float[(int)CONST.BUF_SIZE];
         /// <summary>
         /// Empty-slot threshold per curve. It equals the -100 fill written by clear_buf_dat, so
         /// cleared slots are skipped because drawing tests strictly greater than.
@@ -243,7 +243,7 @@ namespace MyControl
         public unsafe void load_vat_dat(in MeterUP.CSV_Info csv)
         {
             //csv
-            if (csv.pVAT!=(void *) 0 && csv.sum>0)
+            if (csv.pVAT!=null && csv.sum>0)
             {
                 // Source readings per output slot, e.g. sum = 8000 gives 7999 / 3999 ≈ 2.0005.
                 float step_f = (csv.sum-1)/(float)((int)CONST.BUF_SIZE - 1);
@@ -390,10 +390,10 @@ namespace MyControl
                     }
                 }
                 //最后一段
-                vbuf[4000 - 1] = csv.pVAT[csv.sum - 1].V;
-                abuf[4000 - 1] = csv.pVAT[csv.sum - 1].A;
-                tbuf[4000 - 1] = csv.pVAT[csv.sum - 1].T;
-                wbuf[4000 - 1] = Math.Abs(vbuf[4000 - 1] * abuf[4000 - 1]);
+                vbuf[(int)CONST.BUF_SIZE - 1] = csv.pVAT[csv.sum - 1].V;
+                abuf[(int)CONST.BUF_SIZE - 1] = csv.pVAT[csv.sum - 1].A;
+                tbuf[(int)CONST.BUF_SIZE - 1] = csv.pVAT[csv.sum - 1].T;
+                wbuf[(int)CONST.BUF_SIZE - 1] = Math.Abs(vbuf[(int)CONST.BUF_SIZE - 1] * abuf[(int)CONST.BUF_SIZE - 1]);
                 hasload = true;
 
                 //使用绘制线程绘制
@@ -544,10 +544,10 @@ namespace MyControl
                     }
                 }
                 //最后一段
-                vbuf[4000 - 1] = mem.mV(mem.Cnt - 1) / 1000.0f;
-                abuf[4000 - 1] = mem.mA(mem.Cnt - 1) / 1000.0f;
-                tbuf[4000 - 1] = mem.T(mem.Cnt - 1) / 10.0f;
-                wbuf[4000 - 1] = Math.Abs(vbuf[4000 - 1] * abuf[4000 - 1]);
+                vbuf[(int)CONST.BUF_SIZE - 1] = mem.mV(mem.Cnt - 1) / 1000.0f;
+                abuf[(int)CONST.BUF_SIZE - 1] = mem.mA(mem.Cnt - 1) / 1000.0f;
+                tbuf[(int)CONST.BUF_SIZE - 1] = mem.T(mem.Cnt - 1) / 10.0f;
+                wbuf[(int)CONST.BUF_SIZE - 1] = Math.Abs(vbuf[(int)CONST.BUF_SIZE - 1] * abuf[(int)CONST.BUF_SIZE - 1]);
                 hasload = true;
 
                 this.Dispatcher.Invoke(() =>
@@ -855,7 +855,7 @@ namespace MyControl
             Canvas c = new Canvas();
 
             //矩形区域
-            SolidColorBrush cb = new SolidColorBrush(Color.FromArgb((byte)cover_trans, (byte)Byte.MaxValue, (byte)Byte.MaxValue, (byte)Byte.MaxValue));
+            SolidColorBrush cb = new SolidColorBrush(Color.FromArgb((byte)cover_trans, Byte.MaxValue, Byte.MaxValue, Byte.MaxValue));
             Pen p = new Pen(Brushes.Gray, 1);
             Path temp = drawRect(Brushes.Black, null, new Rect(0, 0,  ActualWidth,  ActualHeight), 5, 5);
             if (temp!=null)
