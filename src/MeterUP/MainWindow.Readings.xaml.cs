@@ -171,7 +171,7 @@ namespace MeterUP
         /// </summary>
         private void USB_Ctrl()
         {
-            uint temp = 0;
+            uint last_mark = 0;
             bool updateflag = false;
             cur_usb_info.name = "";
             string cur_dev_name = "";
@@ -181,13 +181,13 @@ namespace MeterUP
             {
                 updateflag = false;
                 bunlock = false;
-                // temp holds the last devmark that was handled, so the body runs once per change
+                // last_mark holds the last devmark that was handled, so the body runs once per change
                 // and not on every poll.
-                if (temp != devmark)    //有变化
+                if (last_mark != devmark)    //有变化
                 {
-                    // A nonzero temp means a device was bound before. Its state thread is stopped
+                    // A nonzero last_mark means a device was bound before. Its state thread is stopped
                     // and given 100 ms before a new Init.
-                    if (temp > 0)
+                    if (last_mark > 0)
                     {
                         hid.closeStateCheckThread();
                         Thread.Sleep(100);
@@ -323,7 +323,7 @@ namespace MeterUP
                     }
                     // The new devmark is recorded before any dialog, so the modal wait does not
                     // make the loop handle the same change twice.
-                    temp = devmark;
+                    last_mark = devmark;
                     if (updateflag)
                     {
                         if (bunlock)
@@ -333,7 +333,7 @@ namespace MeterUP
                             // new change.
                             hid.closeStateCheckThread();
                             Thread.Sleep(300);
-                            temp = devmark;
+                            last_mark = devmark;
                         }
                         base.Dispatcher.Invoke(() =>
                         {
@@ -427,23 +427,23 @@ namespace MeterUP
                         if (cur_usb_info.offline.bDevHas)
                         {
                             offline.reset_all_para_to_default();    //避免读数据后，设备还未应答，此时按了保存按键，就将上次读的数据保存了，虽然应该超时回失败
-                            uint temp;
-                            if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.sumaddr, 4, &temp, 1000))
+                            uint sum;
+                            if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.sumaddr, 4, &sum, 1000))
                             {
-                                uint tempbk;
-                                if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.sumaddrbk, 4, &tempbk, 1000))
+                                uint sumbk;
+                                if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.sumaddrbk, 4, &sumbk, 1000))
                                 {
                                     // The main count and the backup count must both be within
                                     // maxsum. Only the main count is then used as the record
                                     // total.
-                                    if ((temp <= cur_usb_info.offline.maxsum) && (tempbk <= cur_usb_info.offline.maxsum))
+                                    if ((sum <= cur_usb_info.offline.maxsum) && (sumbk <= cur_usb_info.offline.maxsum))
                                     {
-                                        offline.rec_sum = temp;
+                                        offline.rec_sum = sum;
                                         offline.rec_max = cur_usb_info.offline.maxsum;
-                                        byte temp8;
-                                        if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.rec_cfg_addr, 1, &temp8, 1000))
+                                        byte hour;
+                                        if (hid.ap_eeprom_read_more_asyn(cur_usb_info.offline.rec_cfg_addr, 1, &hour, 1000))
                                         {
-                                            offline.rec_hour = temp8;
+                                            offline.rec_hour = hour;
                                             // A rec_hour of 0 is treated as offline recording
                                             // being switched off. It is checked before an empty
                                             // record count.
